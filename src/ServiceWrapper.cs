@@ -1,0 +1,25 @@
+using System;
+using System.ServiceModel;
+using System.Xml;
+
+namespace KactusDiscovery
+{
+    /// <summary>
+    /// Builds the WCF channel to net.tcp://valueA/valueB, where valueA is the server's host:port and
+    /// valueB the service's name. net.tcp carries the session that the contract requires.
+    /// </summary>
+    public class ServiceWrapper<T>
+    {
+        public T Channel { get; private set; }
+
+        public ServiceWrapper(String valueA, String valueB)
+        {
+            NetTcpBinding binding = new NetTcpBinding(SecurityMode.None);
+            // Data packets of a few hundred KB must arrive; the defaults stop a byte array at 16 KB.
+            binding.MaxReceivedMessageSize = binding.MaxBufferSize = Int32.MaxValue;
+            binding.ReaderQuotas = XmlDictionaryReaderQuotas.Max;
+            Channel = new ChannelFactory<T>(binding,
+                new EndpointAddress("net.tcp://" + valueA + "/" + valueB)).CreateChannel();
+        }
+    }
+}
