@@ -47,7 +47,7 @@ namespace AppServer
 
         void LoggedIn()
         {
-            if (user == null) throw new FaultException("La sesión no ha iniciado sesión (ProgramLogin)");
+            if (user == null) throw new FaultException("No ha iniciado sesión: llame primero a ProgramLogin");
         }
 
         byte[] Packet(string ProviderName)
