@@ -27,6 +27,7 @@ class Example
                 Console.WriteLine("AS_GetParams: " + capid.AS_GetParams("Clientes", ref owner));
                 Console.WriteLine("AS_DataRequest: " + capid.AS_DataRequest("Clientes", new object[] { "a", 1 }));
                 Console.WriteLine("AS_RowRequest: " + capid.AS_RowRequest("Clientes", "fila", 2, ref owner));
+                prms = 5; // AS_GetRecords handed Params back as ""
                 capid.AS_Execute("Clientes", "ACTUALIZAR", ref prms, ref owner);
                 Console.WriteLine("AS_Execute: " + prms);
                 capid.AsignaEmpresa(new object[] { "EMP01" });
