@@ -361,7 +361,10 @@ namespace KGnCapidBD
             g_valueA = valueA;
             g_valueB = valueB;
             // Every call replaces the channel that all other members use, and it records the two
-            // values that InicializaServer reuses on reconnect.
+            // values that InicializaServer reuses on reconnect. The previous channel is aborted,
+            // as Close would throw on one whose connection has dropped.
+            if (com != null)
+                ((System.ServiceModel.IClientChannel)com).Abort();
             com = new KactusDiscovery.ServiceWrapper<IKGnCapidWCF>(
                       valueA, valueB).Channel;
         }

@@ -18,8 +18,11 @@ namespace KactusDiscovery
             // Data packets of a few hundred KB must arrive; the defaults stop a byte array at 16 KB.
             binding.MaxReceivedMessageSize = binding.MaxBufferSize = Int32.MaxValue;
             binding.ReaderQuotas = XmlDictionaryReaderQuotas.Max;
-            Channel = new ChannelFactory<T>(binding,
-                new EndpointAddress("net.tcp://" + valueA + "/" + valueB)).CreateChannel();
+            ChannelFactory<T> factory = new ChannelFactory<T>(binding,
+                new EndpointAddress("net.tcp://" + valueA + "/" + valueB));
+            Channel = factory.CreateChannel();
+            // The factory serves this one channel, and goes with it when it is closed or aborted.
+            ((ICommunicationObject)Channel).Closed += delegate { factory.Abort(); };
         }
     }
 }
