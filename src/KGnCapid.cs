@@ -162,7 +162,7 @@ namespace KGnCapidBD
             if (CommandText == null) CommandText = "";
             if (Params is System.DBNull) Params = "";
             object[] paramv = null;
-            if (Params is Object[] && !(Params is System.DBNull))
+            if (Params is Object[])
             {
                 paramv = (Object[])Params;
             }
@@ -539,8 +539,7 @@ namespace KGnCapidBD
             try
             {
                 object[] data_in = (object[])pDataIN;
-                int result = com.GenerarRMT(data_in);
-                return result;
+                return com.GenerarRMT(data_in);
             }
             catch (FaultException ex)
             {
